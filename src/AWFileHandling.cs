@@ -288,9 +288,9 @@ namespace Zensaro.WorkflowFramework
                 sData.Message = ConstResouces.ProblemDetected;
             }
 
-            // Overwrites any Aborted status set by AbortJob with the worker's result, so an abort
-            // is only reported when the worker itself returns Aborted.
-            m_completionStatus = sData.CompletionStatus;
+            // Keeps the Aborted status set by AbortJob; otherwise takes the worker's result.
+            if (m_completionStatus != ExecutionStatus.Aborted)
+                m_completionStatus = sData.CompletionStatus;
 
             PublishJobStatus(m_completionStatus);
         }
@@ -358,6 +358,9 @@ namespace Zensaro.WorkflowFramework
 
             foreach (Parameter parameter in copyCollection)
             {
+                // Stops before the parameter once AbortJob has been called.
+                if (!AddMessage(parameter.Source))
+                    return false;
                 // A failed parameter whose strategy is not CreateErrorFile is still added to the
                 // list below, and processing continues with the next one.
                 if (!m_fileHandler.ExecuteParameter(parameter, ref message))
@@ -394,8 +397,8 @@ namespace Zensaro.WorkflowFramework
         /// </summary>
         public void AbortJob()
         {
-            // Only sets flags; the worker thread is not stopped, and the flag is read only by
-            // AddMessage.
+            // Only sets flags; the worker thread stops before its next parameter, when
+            // PrepareHandlingData asks AddMessage.
             m_continueProcessing = false;
             m_completionStatus = ExecutionStatus.Aborted;
         }

@@ -315,7 +315,7 @@ namespace Zensaro.WorkflowFramework
                     {
                         Message message = new Message()
                         {
-                            Content = m_jobStatus.StatusValue.ToString()
+                            Content = status.StatusValue.ToString()
                         };
                         StatusProgressMessage(this, eventArgs, message);
                     }
