@@ -355,6 +355,7 @@ namespace Zensaro.WorkflowFramework
             // Each call clears the shared list, so it only ever holds the parameters of the group
             // currently being processed.
             BeginCopyTransaction();
+            bool result = true;
 
             foreach (Parameter parameter in copyCollection)
             {
@@ -362,15 +363,17 @@ namespace Zensaro.WorkflowFramework
                 if (!AddMessage(parameter.Source))
                     return false;
                 // A failed parameter whose strategy is not CreateErrorFile is still added to the
-                // list below, and processing continues with the next one.
+                // list below, and processing continues with the next one; the group then returns
+                // false so that its failure is logged.
                 if (!m_fileHandler.ExecuteParameter(parameter, ref message))
                 {
                     if (parameter.Strategy == ErrorStrategy.CreateErrorFile)
                         return false;
+                    result = false;
                 }
                 _copiedFileCollection.Add(parameter);
             }
-            return true;
+            return result;
         }
 
         /// <summary>

@@ -221,8 +221,15 @@ namespace Zensaro.WorkflowFramework
                             {
                                 string newFile = Path.GetTempFileName();
                                 // Copying each source to a temporary file proves the file can be
-                                // opened and read in full; the copy is not used afterwards.
-                                File.Copy(param.Value, newFile, true);
+                                // opened and read in full; the copy is deleted afterwards.
+                                try
+                                {
+                                    File.Copy(param.Value, newFile, true);
+                                }
+                                finally
+                                {
+                                    File.Delete(newFile);
+                                }
                             }
                             catch
                             {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
@@ -32,6 +33,12 @@ namespace Zensaro.WorkflowFramework.Tests
             return Execute("SELECT AllowResume FROM WorkflowResume WHERE WorkflowID = 'wf1' AND ResumeType = 'Daily'");
         }
 
+        /// <summary>The temporary files the engine's copies would be left in.</summary>
+        private static string[] TempFiles()
+        {
+            return Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp");
+        }
+
         private string Order(string scriptDb)
         {
             WriteFile("a.txt", "a");
@@ -45,12 +52,14 @@ namespace Zensaro.WorkflowFramework.Tests
         public void ReadableSourcesComplete()
         {
             AWValidFileCheck engine = new AWValidFileCheck();
+            string[] tempFiles = TempFiles();
 
             Job job = Run(engine, Order(m_db));
 
             Assert.Equal("JobCompleted", m_finalEvent);
             Assert.Equal("Completed", m_progress[m_progress.Count - 1]);
             Assert.Equal(1, AllowResume());
+            Assert.Empty(TempFiles().Except(tempFiles));
             engine.GetCurrentJob(out Job current);
             Assert.Same(job, current);
         }
@@ -59,6 +68,7 @@ namespace Zensaro.WorkflowFramework.Tests
         public void UnreadableSourceSwitchesResumeOff()
         {
             string order = Order(m_db);
+            string[] tempFiles = TempFiles();
             using (new FileStream(PathOf("a.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
             {
                 Run(new AWValidFileCheck(), order);
@@ -67,6 +77,7 @@ namespace Zensaro.WorkflowFramework.Tests
             Assert.Equal("JobFailed", m_finalEvent);
             Assert.StartsWith("Cannot resume, file checking fail.", m_finalArgs.Status.StatusDescription);
             Assert.Equal(0, AllowResume());
+            Assert.Empty(TempFiles().Except(tempFiles));
         }
 
         [Fact]
