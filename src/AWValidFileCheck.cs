@@ -160,13 +160,11 @@ namespace Zensaro.WorkflowFramework
                     else
                     {
                         // file processing failed, if resume = yes, change to no, status = fail.
-                        List<string> scriptName = new List<string>();
                         // The workflow database name and resume type are taken from the first
                         // matching parameter only; an empty list makes the index below throw, and
                         // the catch reports the job as failed.
-                        scriptName = jo.GetAttributeValue(ConstResouces.ParameterNode, ConstResouces.WorkflowScriptParam);
-                        List<string> resumeType = new List<string>();
-                        resumeType = jo.GetAttributeValue(ConstResouces.ParameterNode, ConstResouces.ResumeJobType);
+                        List<string> scriptName = jo.GetAttributeValue(ConstResouces.ParameterNode, ConstResouces.WorkflowScriptParam);
+                        List<string> resumeType = jo.GetAttributeValue(ConstResouces.ParameterNode, ConstResouces.ResumeJobType);
 
                         DBWorkflowDataAccess scriptDataAccess = new DBWorkflowDataAccess();
 
