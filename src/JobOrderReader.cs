@@ -33,7 +33,7 @@ namespace Zensaro.WorkflowFramework
                     else if (attribute.Key == "destination")
                         parameter.Destination = attribute.Value;
                     else if (attribute.Key == "ErrorStrategy")
-                        parameter.Strategy = (ErrorStrategy)Enum.Parse(typeof(ErrorStrategy), attribute.Value);
+                        parameter.Strategy = Enum.Parse<ErrorStrategy>(attribute.Value);
                 }
                 order.Parameters.Add(parameter);
             }
