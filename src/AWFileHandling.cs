@@ -88,8 +88,8 @@ namespace Zensaro.WorkflowFramework
         public void StartJob(Job job)
         {
             #region Prepare Parameter
-            // Only one job can run per instance: m_job is set here and never cleared in the code
-            // shown, so a second StartJob on the same instance throws.
+            // Only one job can run per instance: m_job is set here and never cleared, so a second
+            // StartJob on the same instance throws.
             if (m_job != null)
             {
                 string infomation = string.Format(ConstResouces.JobExistInfo, MethodInfo.GetCurrentMethod().Name,
